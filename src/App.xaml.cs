@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ArtNetMediaBridge;
+
+public partial class App : Application
+{
+}
