@@ -59,25 +59,16 @@ public class MediaPlaybackService
         mapping.DurationSeconds = 0;
         mapping.CurrentTimeSeconds = 0;
 
-        if (mapping.MediaType is MediaType.Text or MediaType.Screen)
-        {
-            cue.Window = GetScreenWindow(mapping.ScreenIndex);
-            var textBlock = new TextBlock();
-            cue.Visual = textBlock;
-            cue.Window.AttachTextLayer(mapping.Id, textBlock);
-            mapping.IsLoaded = true;
-            ApplyLayerSettings(cue);
-            return;
-        }
-
+        // Text and Screen cues are layers with no file.
         var path = mapping.FilePath;
-        if (string.IsNullOrWhiteSpace(path))
+        var isTextLayer = mapping.MediaType is MediaType.Text or MediaType.Screen;
+        if (!isTextLayer && string.IsNullOrWhiteSpace(path))
         {
             LogMessage?.Invoke(this, $"Nenhum arquivo definido para '{mapping.Name}'.");
             return;
         }
 
-        if (!File.Exists(path))
+        if (!isTextLayer && !File.Exists(path))
         {
             LogMessage?.Invoke(this, $"Arquivo não encontrado para '{mapping.Name}': {path}");
             return;
@@ -85,7 +76,15 @@ public class MediaPlaybackService
 
         try
         {
-            if (mapping.MediaType == MediaType.Audio)
+            if (isTextLayer)
+            {
+                var textBlock = new TextBlock();
+                cue.Visual = textBlock;
+                cue.Window = GetScreenWindow(mapping.ScreenIndex);
+                cue.Window.AttachTextLayer(mapping.Id, textBlock);
+                mapping.IsLoaded = true;
+            }
+            else if (mapping.MediaType == MediaType.Audio)
             {
                 cue.Player = CreatePlayer(cue, path);
                 RegisteredElements.Add(cue.Player);
@@ -171,10 +170,8 @@ public class MediaPlaybackService
     /// </summary>
     public void ProcessMainValue(MediaMapping mapping, byte value, double master)
     {
-        _masterLevel = master;
         mapping.LastValue = value;
-        MarkRestartAtZero(mapping, value);
-        if (!_cues.TryGetValue(mapping.Id, out var cue))
+        if (TakeLevel(mapping, value, master) is not { } cue)
         {
             return;
         }
@@ -194,10 +191,8 @@ public class MediaPlaybackService
 
     public void ProcessVideoOpacityValue(MediaMapping mapping, byte value, double master)
     {
-        _masterLevel = master;
         mapping.LastVideoValue = value;
-        MarkRestartAtZero(mapping, value);
-        if (!_cues.TryGetValue(mapping.Id, out var cue))
+        if (TakeLevel(mapping, value, master) is not { } cue)
         {
             return;
         }
@@ -208,10 +203,8 @@ public class MediaPlaybackService
 
     public void ProcessVideoAudioValue(MediaMapping mapping, byte value, double master)
     {
-        _masterLevel = master;
         mapping.LastAudioValue = value;
-        MarkRestartAtZero(mapping, value);
-        if (!_cues.TryGetValue(mapping.Id, out var cue))
+        if (TakeLevel(mapping, value, master) is not { } cue)
         {
             return;
         }
@@ -454,12 +447,20 @@ public class MediaPlaybackService
         mapping.IsPlaying = true;
     }
 
-    private static void MarkRestartAtZero(MediaMapping mapping, byte value)
+    /// <summary>
+    /// Keeps the master for later volume changes and, when a level reaches 0 on a cue that
+    /// restarts from zero, marks the next start to play from the beginning. Returns the cue's
+    /// loaded media, if any.
+    /// </summary>
+    private LoadedCue? TakeLevel(MediaMapping mapping, byte value, double master)
     {
+        _masterLevel = master;
         if (value == 0 && mapping.RestartWhenTriggeredFromZero)
         {
             mapping.PendingRestartFromMinimum = true;
         }
+
+        return _cues.GetValueOrDefault(mapping.Id);
     }
 
     /// <summary>
