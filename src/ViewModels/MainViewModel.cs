@@ -1023,6 +1023,12 @@ public class MainViewModel : ObservableObject
         // before a restart.
         _artNetUniverseCache.Clear();
         _receiverService.Start(ArtNetPort);
+        // StopListening closes the MIDI input too, so the chosen device is opened again here.
+        if (SelectedMidiDeviceId >= 0)
+        {
+            _midiInputService.SelectDevice(SelectedMidiDeviceId);
+        }
+
         IsListening = true;
         StatusMessage = $"Escutando Art-Net na porta {ArtNetPort}.";
     }
