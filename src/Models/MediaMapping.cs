@@ -79,7 +79,7 @@ public class MediaMapping : ObservableObject
     /// Every display that depends on the media type must be re-raised here, or bound labels keep
     /// showing the old type.
     /// </summary>
-    public MediaType MediaType { get => _mediaType; set { if (SetProperty(ref _mediaType, value)) { OnPropertyChanged(nameof(DisplayType)); OnPropertyChanged(nameof(IsVideo)); OnPropertyChanged(nameof(IsNotVideo)); OnPropertyChanged(nameof(MainControlDisplay)); OnPropertyChanged(nameof(VideoControlDisplay)); OnPropertyChanged(nameof(AudioControlDisplay)); } } }
+    public MediaType MediaType { get => _mediaType; set { if (SetProperty(ref _mediaType, value)) { OnPropertyChanged(nameof(DisplayType)); OnPropertyChanged(nameof(IsVideo)); OnPropertyChanged(nameof(IsNotVideo)); OnPropertyChanged(nameof(MainControlDisplay)); OnPropertyChanged(nameof(VideoControlDisplay)); OnPropertyChanged(nameof(AudioControlDisplay)); OnPropertyChanged(nameof(TimerDisplay)); } } }
     public int TriggerThreshold { get => _triggerThreshold; set => SetProperty(ref _triggerThreshold, value); }
     public bool Loop { get => _loop; set => SetProperty(ref _loop, value); }
     public bool RestartWhenTriggeredFromZero { get => _restartWhenTriggeredFromZero; set => SetProperty(ref _restartWhenTriggeredFromZero, value); }

@@ -41,8 +41,9 @@ public class ArtNetReceiverService : IDisposable
         LogMessage?.Invoke(this, $"Escutando Art-Net na porta UDP {port}.");
 
         // The loop runs on the thread pool, so ArtDmxReceived and LogMessage are raised off the UI
-        // thread.
-        _ = Task.Run(() => ReceiveLoopAsync(_cts.Token));
+        // thread. The token is read here, so a Stop or restart before the task runs cannot change it.
+        var token = _cts.Token;
+        _ = Task.Run(() => ReceiveLoopAsync(token));
     }
 
     public void Stop()

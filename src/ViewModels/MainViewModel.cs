@@ -1141,7 +1141,9 @@ public class MainViewModel : ObservableObject
         CurrentConfigurationPath = resolvedPath;
 
         _recentConfigurationPaths.Clear();
-        var recentPaths = (config.RecentConfigurationPaths ?? [])
+        // The separately saved recent list is newer than the one stored in the file, so it comes first.
+        var recentPaths = _configurationService.LoadRecentConfigurationPaths()
+            .Concat(config.RecentConfigurationPaths ?? [])
             .Where(p => !string.IsNullOrWhiteSpace(p))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(10);

@@ -442,10 +442,16 @@ public void MoveToConfiguredScreen()
 
     var bounds = screens[idx].Bounds;
 
-    Left = bounds.Left;
-    Top = bounds.Top;
-    Width = bounds.Width;
-    Height = bounds.Height;
+    // Screen bounds are device pixels while WPF places windows in device-independent units, so
+    // they are converted for displays scaled other than 100%.
+    var fromDevice = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+    var topLeft = fromDevice.Transform(new Point(bounds.Left, bounds.Top));
+    var size = fromDevice.Transform(new Vector(bounds.Width, bounds.Height));
+
+    Left = topLeft.X;
+    Top = topLeft.Y;
+    Width = size.X;
+    Height = size.Y;
 
     WindowState = WindowState.Normal;
     _hasMovedToConfiguredScreen = true;

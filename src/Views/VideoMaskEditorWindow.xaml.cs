@@ -310,7 +310,7 @@ namespace ArtNetMediaBridge.Views
 
             while (_undoStack.Count > 100)
             {
-                var items = _undoStack.Reverse().Take(100).Reverse().ToList();
+                var items = _undoStack.Take(100).Reverse().ToList();
                 _undoStack.Clear();
                 foreach (var item in items) _undoStack.Push(item);
                 break;
@@ -489,9 +489,9 @@ namespace ArtNetMediaBridge.Views
             UpdateMoveMaskButtonText();
             _draggingIndex = index;
             // Capturing the mouse keeps MouseMove and MouseUp reaching the handle when the cursor
-            // leaves it.
-            element.CaptureMouse();
+            // leaves it. Redraw rebuilds the handles, so the new one is captured after each redraw.
             Redraw();
+            _handles.ElementAtOrDefault(_draggingIndex)?.CaptureMouse();
             e.Handled = true;
         }
 
@@ -505,6 +505,7 @@ namespace ArtNetMediaBridge.Views
             _points[_draggingIndex].X = Clamp01(pos.X / DesignWidth);
             _points[_draggingIndex].Y = Clamp01(pos.Y / DesignHeight);
             Redraw();
+            _handles.ElementAtOrDefault(_draggingIndex)?.CaptureMouse();
         }
 
         private void Handle_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -521,6 +522,7 @@ namespace ArtNetMediaBridge.Views
             if (!MaskEnabled || _points.Count <= 3 || sender is not FrameworkElement element || element.Tag is not int index)
                 return;
 
+            PushUndoSnapshot();
             _points.RemoveAt(index);
             _draggingIndex = -1;
             Redraw();
@@ -741,6 +743,7 @@ namespace ArtNetMediaBridge.Views
             // Resetting scales the polygon by the inverse of the last factor. Because growth may
             // have been capped, this is done before the state is set back to 1.
             if (Math.Abs(_lastScaleFactor - 1.0) < 0.0001) return;
+            PushUndoSnapshot();
             if (_useImageMask)
                 _maskImageScale = 1.0;
             else
