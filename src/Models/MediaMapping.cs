@@ -322,7 +322,7 @@ public class MediaMapping : ObservableObject
             // media has loaded.
             if (DurationSeconds <= 0.1) return "--:--";
             // Countdown is floored at 0, so a position past the end never shows as negative.
-            var ts = System.TimeSpan.FromSeconds(TimerMode == TimerMode.Progressive ? CurrentTimeSeconds : System.Math.Max(0, DurationSeconds - CurrentTimeSeconds));
+            var ts = TimeSpan.FromSeconds(TimerMode == TimerMode.Progressive ? CurrentTimeSeconds : Math.Max(0, DurationSeconds - CurrentTimeSeconds));
             // Hours are shown only when needed: 3725 s shows as 01:02:05, 125 s shows as 02:05.
             return ts.TotalHours >= 1 ? ts.ToString(@"hh\:mm\:ss") : ts.ToString(@"mm\:ss");
         }

@@ -1005,7 +1005,7 @@ public class MainViewModel : ObservableObject
     private void ApplyGlobalControls()
     {
         // Whichever source asks for more blackout wins.
-        _mediaPlaybackService.SetBlackout(System.Math.Max(_artNetBlackoutValue, _midiBlackoutValue));
+        _mediaPlaybackService.SetBlackout(Math.Max(_artNetBlackoutValue, _midiBlackoutValue));
     }
 
     private void ReapplyMasterToAllMappings()

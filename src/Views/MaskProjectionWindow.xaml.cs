@@ -321,7 +321,7 @@ public class MaskProjectionWindow : Window
         group.Children.Add(new TranslateTransform(_videoOffsetX * Math.Max(1.0, _root.ActualWidth), _videoOffsetY * Math.Max(1.0, _root.ActualHeight)));
         // Falls back to the MediaElement when no media loaded, so a transform is always stored
         // somewhere.
-        var target = _visualElement ?? (FrameworkElement)_mediaElement;
+        var target = _visualElement ?? _mediaElement;
         target.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
         target.RenderTransform = group;
     }

@@ -66,7 +66,7 @@ public ScreenMixerWindow(int screenIndex)
     };
 
     // Capturado como tunneling para o atalho ser processado antes de qualquer
-    // TextBox/Slider da janela take tentar consumi-lo como caractere de edição ou navegação.
+    // TextBox/Slider da janela tentar consumi-lo como caractere de edição ou navegação.
     PreviewKeyDown += ScreenMixerWindow_PreviewKeyDown;
 }
 

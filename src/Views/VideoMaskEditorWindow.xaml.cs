@@ -136,15 +136,15 @@ namespace ArtNetMediaBridge.Views
                         }
                         else if (!string.IsNullOrWhiteSpace(_videoFilePath) && System.IO.File.Exists(_videoFilePath))
                         {
-                            if (Helpers.MediaFileHelper.IsImageFile(_videoFilePath) && PreviewImage != null)
+                            if (MediaFileHelper.IsImageFile(_videoFilePath) && PreviewImage != null)
                             {
                                 try
                                 {
-                                    var image = new System.Windows.Media.Imaging.BitmapImage();
+                                    var image = new BitmapImage();
                                     image.BeginInit();
                                     // OnLoad reads the whole file now and releases it. Freezing
                                     // lets the image be shared and keeps it from changing later.
-                                    image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                                    image.CacheOption = BitmapCacheOption.OnLoad;
                                     image.UriSource = new Uri(_videoFilePath, UriKind.Absolute);
                                     image.EndInit();
                                     if (image.CanFreeze) image.Freeze();
@@ -759,7 +759,7 @@ namespace ArtNetMediaBridge.Views
             PushUndoSnapshot();
             _useImageMask = false;
             _points.Clear();
-            _points.AddRange(Helpers.MaskDefaults.CreateRectangle());
+            _points.AddRange(MaskDefaults.CreateRectangle());
             ResetRotationState();
             ResetScaleState();
             Redraw();
@@ -1546,9 +1546,6 @@ namespace ArtNetMediaBridge.Views
                 int idx = y * width + x;
                 if (visited[idx])
                     return false;
-
-                int offset = PixelIndex(x, y, stride);
-                byte alpha = pixels[offset + 3];
 
                 visited[idx] = true;
                 background[idx] = true;
